@@ -1,0 +1,10 @@
+namespace JalviRio.ZalveRex.Bootloader
+{
+    enum CommandType
+    {
+        VERSION,
+        ERASE,
+        PROGRAM,
+        RUN
+    }
+}
