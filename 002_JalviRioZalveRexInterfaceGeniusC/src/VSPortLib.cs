@@ -53,9 +53,9 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                         try
                         {
                             // The WMI DeviceID has doubled backslashes and may carry quotes; the
-                            // quotes are trimmed so the value can serve as a registry path under
-                            // Enum.
-                            var regKey = match.Groups[1].Value.Trim('\"');
+                            // quotes are trimmed and the backslashes undoubled so the value can
+                            // serve as a registry path under Enum.
+                            var regKey = match.Groups[1].Value.Trim('\"').Replace(@"\\", @"\");
                             RegistryKey newKey = RootKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + regKey + @"\Device Parameters", false);
                             // A missing key or PortName throws; the catch drops that device, so
                             // Ports holds only ports actually resolved, possibly none.
