@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using JalviRio.ZalveRex.Bootloader;
 using Xunit;
@@ -16,16 +18,17 @@ namespace JalviRio.ZalveRex.Tests
         const string SerialPath = "/dev/ttyUSB8";
 
         /// <summary>
-        /// A signed firmware file: header, records of 16 data bytes, end record.
+        /// A signed firmware file: header, records of 16 data bytes, end record. The record
+        /// badRecord, if any, has a wrong checksum.
         /// </summary>
-        internal static string[] Firmware(int records, string type = "INTERFACE_GENIUS")
+        internal static string[] Firmware(int records, string type = "INTERFACE_GENIUS", int badRecord = -1)
         {
             var lines = new List<string>();
             for (int i = 0; i < records; i++)
             {
                 var record = new List<byte> { 16, (byte)(i >> 4), (byte)(i << 4), 0 };
                 record.AddRange(Enumerable.Range(0, 16).Select(j => (byte)(i * 31 + j)));
-                record.Add((byte)(-record.Sum(b => b)));
+                record.Add((byte)(-record.Sum(b => b) + (i == badRecord ? 1 : 0)));
                 lines.Add(":" + BitConverter.ToString(record.ToArray()).Replace("-", ""));
             }
             lines.Add(":00000001FF");
@@ -38,15 +41,19 @@ namespace JalviRio.ZalveRex.Tests
             var data = records.SelectMany(record => record.Skip(4).Take(record[0])).ToArray();
             return string.Format("RUN: application mode, {0} records, {1} data bytes, CRC {2:X4}", records.Length, data.Length, Helper.ComputeCRC(data));
         }
-        static void UploadAndRun(Bootloader bootloader, string[] firmware, List<string> events)
+        static void Upload(Bootloader bootloader, string[] firmware, List<string> events)
         {
             var done = new ManualResetEvent(false);
-            bootloader.UploadStarted += (s, e) => events.Add("started " + s);
+            bootloader.UploadStarted += (s, e) =>
+            {
+                events.Add(s is Exception ? "failed" : "started " + s);
+                if (s is Exception)
+                    done.Set();
+            };
             bootloader.UploadProcess += (s, e) => events.Add("process " + s);
             bootloader.UploadCompleted += (s, e) => { events.Add("completed " + s); done.Set(); };
             bootloader.UploadApplication(firmware);
-            Assert.True(done.WaitOne(60000), "upload completed");
-            bootloader.RunApplication();
+            Assert.True(done.WaitOne(60000), "upload ended");
         }
 
         [Fact]
@@ -68,6 +75,29 @@ namespace JalviRio.ZalveRex.Tests
         {
             using (var bootloader = new Bootloader("127.0.0.1", ControlPort))
                 Assert.False(bootloader.Connect());
+        }
+
+        [Fact]
+        public void ConnectAfterABootloaderThatNeverAnsweredJumpsAgain()
+        {
+            // an application that answers the jump to its bootloader, which then stays silent
+            var application = new TcpListener(IPAddress.Loopback, ControlPort);
+            application.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                using (var client = application.AcceptTcpClient())
+                {
+                    client.GetStream().Read(new byte[2], 0, 2);
+                    client.GetStream().Write(new byte[] { (byte)'|', (byte)'U', 0 }, 0, 3);
+                }
+            });
+            using (var bootloader = new Bootloader("127.0.0.1", ControlPort))
+            {
+                Assert.False(bootloader.Connect());
+                application.Stop();
+                using (var box = new BoxProcess("--tcp " + ControlPort))
+                    Assert.True(bootloader.Connect());
+            }
         }
 
         [Fact]
@@ -107,9 +137,32 @@ namespace JalviRio.ZalveRex.Tests
             using (var box = new BoxProcess("--tcp " + ControlPort))
             using (var bootloader = new Bootloader("127.0.0.1", ControlPort))
             {
-                UploadAndRun(bootloader, firmware, events);
+                Upload(bootloader, firmware, events);
+                bootloader.RunApplication();
                 Assert.Equal(new[] { "started 21", "process 12", "process 21", "completed True" }, events);
                 box.WaitForLine(Summary(firmware));
+            }
+        }
+
+        [Theory]
+        [InlineData(false, "box stops before erase")]
+        [InlineData(false, "box stops after a chunk")]
+        [InlineData(true, "box stops after a chunk")]
+        [InlineData(false, "box refuses a record")]
+        [InlineData(true, "box refuses a record")]
+        public void UploadThatTheBoxDoesNotTakeReportsTheErrorThroughUploadStarted(bool uart, string fault)
+        {
+            var events = new List<string>();
+            using (var box = new BoxProcess("--tcp " + ControlPort + " --serial " + SerialPath))
+            using (var bootloader = uart ? new Bootloader(SerialPath, 115200, true) : new Bootloader("127.0.0.1", ControlPort))
+            {
+                if (fault == "box stops before erase")
+                    bootloader.UploadStarted += (s, e) => box.Dispose();
+                if (fault == "box stops after a chunk")
+                    bootloader.UploadProcess += (s, e) => box.Dispose();
+                Upload(bootloader, Firmware(80, badRecord: fault == "box refuses a record" ? 50 : -1), events);
+                Assert.Equal("failed", events.Last());
+                Assert.DoesNotContain("completed True", events);
             }
         }
 
@@ -160,7 +213,8 @@ namespace JalviRio.ZalveRex.Tests
             using (var box = new BoxProcess("--tcp " + ControlPort + " --serial " + SerialPath))
             using (var bootloader = new Bootloader(SerialPath, 115200, true))
             {
-                UploadAndRun(bootloader, firmware, events);
+                Upload(bootloader, firmware, events);
+                bootloader.RunApplication();
                 Assert.Equal(new[] { "started 81", "process 43", "process 81", "completed True" }, events);
                 box.WaitForLine(Summary(firmware));
             }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using JalviRio.ZalveRex.InterfaceGenius.Classes;
 using Xunit;
@@ -61,6 +62,13 @@ namespace JalviRio.ZalveRex.Tests
             for (int done = 0; done < count;)
                 done += client.Read(data, done, count - done);
             return Encoding.ASCII.GetString(data);
+        }
+        /// <summary>
+        /// Whether action, run on another thread, ends within 5 seconds.
+        /// </summary>
+        static bool Ends(Action action)
+        {
+            return Task.Run(action).Wait(5000);
         }
         static int Count(BoxProcess box, string line)
         {
@@ -190,6 +198,33 @@ namespace JalviRio.ZalveRex.Tests
                 Wait(() => !connection.Device.Connected, "lost box");
                 using (new BoxProcess(BoxArguments))
                     Wait(() => connection.Device.Connected, "reconnection");
+            }
+        }
+
+        [Fact]
+        public void WritesThatFailOnAVanishedPortLeaveTheOthersWriting()
+        {
+            using (var form = new Form())
+            {
+                var device = new Device(form, "/dev/ttyUSB9", 115200);
+                using (var silent = new Stubs.PseudoTerminal("/dev/ttyUSB9"))
+                {
+                    device.Connect();
+                    Wait(() => silent.Read(new byte[64], 10) > 0, "status request");
+                }
+                // the link fails now, and so does a write while the port is not yet closed
+                Thread.Sleep(300);
+                Assert.True(Ends(() => Assert.ThrowsAny<Exception>(() => device.Write(new byte[] { 0 }))), "failed write");
+                using (var box = new BoxProcess("--tcp 15000 --serial /dev/ttyUSB9"))
+                {
+                    Wait(() => device.Connected, "connection");
+                    Assert.True(Ends(() => device.Write(Encoding.ASCII.GetBytes("|5\u0002OK"))), "write");
+                    box.WaitForLine("Channel 5: 4F-4B");
+                    device.Disconnect();
+                    Wait(() => !device.Connected, "disconnection");
+                }
+                foreach (var port in device.VirtualPorts.Values)
+                    port.ClosePort();
             }
         }
 

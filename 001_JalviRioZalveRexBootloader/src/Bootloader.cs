@@ -111,7 +111,10 @@ namespace JalviRio.ZalveRex.Bootloader
                 }
             }
 
+            // a later connect starts over: a new client, and the jump to the bootloader is tried again
+            this.Reset();
             this.Device.Close();
+            this.Device = null;
             return false;
         }
 
@@ -178,7 +181,17 @@ namespace JalviRio.ZalveRex.Bootloader
                     if (Device == null || this.DeviceType == DeviceType.UNKNOWN)
                         throw new InvalidOperationException("Not connected to bootloader or device does not have Genius Series bootloader");
 
-                    UploadThread = new Thread(new ParameterizedThreadStart(ProcessUpload));
+                    UploadThread = new Thread(new ParameterizedThreadStart(hex =>
+                    {
+                        try { ProcessUpload(hex); }
+                        catch (Exception ex)
+                        {
+                            // a failure on the upload thread is reported as one before it, through UploadStarted
+                            if (this.UploadStarted != null)
+                                this.UploadStarted(ex, new EventArgs());
+                            this.UploadStarted = this.UploadProcess = this.UploadCompleted = null;
+                        }
+                    }));
                     UploadThread.Start(hexLines.Skip(1).ToArray());
                 }
                 else
@@ -193,7 +206,7 @@ namespace JalviRio.ZalveRex.Bootloader
         }
 
         int UploadLength = 0;
-        bool Uploaded = false;
+        volatile bool Uploaded = false;
         Queue<byte[]> UploadQueue { get; set; }
         void ProcessUpload(object HEX)
         {
@@ -226,12 +239,19 @@ namespace JalviRio.ZalveRex.Bootloader
                     Device.Send(msg, msg.Length);
 
 
-                    // wait until upload process is completed
-                    while (Uploaded == false)
+                    // wait until upload process is completed, or until a chunk stays unanswered for the receive timeout
+                    int waited = 0, left = UploadQueue.Count;
+                    while (Uploaded == false && waited < Device.ReceiveTimeout)
+                    {
                         Thread.Sleep(10);
+                        waited = left == UploadQueue.Count ? waited + 10 : 0;
+                        left = UploadQueue.Count;
+                    }
 
                     Device.DiscardInBuffer();
                     Device.DataReceived -= new EventHandler(Device_DataReceived);
+                    if (Uploaded == false)
+                        throw new TimeoutException("Device did not take program data");
 
                     // clean up and invoke completed event
                     if (UploadCompleted != null)
@@ -251,6 +271,8 @@ namespace JalviRio.ZalveRex.Bootloader
                         var dataArr = ExtractData(dataBytes);
 
                         Console.WriteLine(dataBytes.Length + (dataBytes.Length != 5 ? " ---------------------------------" : ""));
+                        if (dataArr.FirstOrDefault() != 0xF2)
+                            throw new InvalidDataException("Device refused program data");
 
                         // update upload progress to client
                         if (UploadProcess != null)
@@ -264,6 +286,8 @@ namespace JalviRio.ZalveRex.Bootloader
                     this.UploadStarted = this.UploadProcess = this.UploadCompleted = null;
                 }
             }
+            else
+                throw new InvalidOperationException("Could not erase program");
         }
 
         // event handler to continue upload process with handshake
@@ -273,6 +297,8 @@ namespace JalviRio.ZalveRex.Bootloader
             var dataArr = this.ExtractData(dataBytes);
 
             Console.WriteLine(dataBytes.Length + (dataBytes.Length != 5 ? " ---------------------------------" : ""));
+            if (dataArr.FirstOrDefault() != 0xF2)
+                return; // refused: no further chunk is sent, and the upload thread times out
 
             if (UploadProcess != null)
                 UploadProcess(UploadLength - UploadQueue.Count, new EventArgs());
@@ -407,7 +433,8 @@ namespace JalviRio.ZalveRex.Bootloader
                 }
             }
 
-            return data.ToArray();
+            // no message with a valid CRC
+            return new byte[0];
         }
 
         public void Dispose()

@@ -219,7 +219,16 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                                 {
 
                                     FreqQueue = DateTime.Now;
-                                    Port.Write("|1" + (char)0x02 + "?F");
+                                    try
+                                    {
+                                        Monitor.Enter(WriteLock);
+                                        Port.Write("|1" + (char)0x02 + "?F");
+                                    }
+                                    finally
+                                    {
+                                        Monitor.PulseAll(WriteLock);
+                                        Monitor.Exit(WriteLock);
+                                    }
                                     Thread.Sleep(1);
                                 }
                             }
@@ -289,10 +298,16 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                                     // to 5 ms.
                                     if (!Initialized)
                                     {
-                                        Monitor.Enter(WriteLock);
-                                        this.Port.Write("|1" + (char)0x02 + "??");
-                                        Monitor.PulseAll(WriteLock);
-                                        Monitor.Exit(WriteLock);
+                                        try
+                                        {
+                                            Monitor.Enter(WriteLock);
+                                            this.Port.Write("|1" + (char)0x02 + "??");
+                                        }
+                                        finally
+                                        {
+                                            Monitor.PulseAll(WriteLock);
+                                            Monitor.Exit(WriteLock);
+                                        }
                                         Thread.Sleep(100);
                                     }
                                     else
@@ -319,22 +334,28 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                         if (!Initialized && portType == '1') // init all settings
                         {
                             this.Initialized = true;
-                            Monitor.Enter(WriteLock);
-                            this.Port.Write("|1" + (char)0x02 + "?N");
-                            Thread.Sleep(5);
-                            this.Port.Write("|1" + (char)0x02 + "?C");
-                            Thread.Sleep(5);
-                            this.Port.Write("|1" + (char)0x02 + "?M");
-                            Thread.Sleep(5);
-                            this.Port.Write("|1" + (char)0x02 + "?T");
-                            Thread.Sleep(5);
-                            this.Port.Write("|1" + (char)0x02 + "?F");
-                            Thread.Sleep(5);
-                            this.Port.Write("|1" + (char)0x02 + "?W");
-                            Thread.Sleep(5);
-                            this.Port.Write("|1" + (char)0x02 + "?P");
-                            Thread.Sleep(5);
-                            Monitor.Exit(WriteLock);
+                            try
+                            {
+                                Monitor.Enter(WriteLock);
+                                this.Port.Write("|1" + (char)0x02 + "?N");
+                                Thread.Sleep(5);
+                                this.Port.Write("|1" + (char)0x02 + "?C");
+                                Thread.Sleep(5);
+                                this.Port.Write("|1" + (char)0x02 + "?M");
+                                Thread.Sleep(5);
+                                this.Port.Write("|1" + (char)0x02 + "?T");
+                                Thread.Sleep(5);
+                                this.Port.Write("|1" + (char)0x02 + "?F");
+                                Thread.Sleep(5);
+                                this.Port.Write("|1" + (char)0x02 + "?W");
+                                Thread.Sleep(5);
+                                this.Port.Write("|1" + (char)0x02 + "?P");
+                                Thread.Sleep(5);
+                            }
+                            finally
+                            {
+                                Monitor.Exit(WriteLock);
+                            }
                             // Setting FreqQueue starts the 2-second frequency poll timer.
                             FreqQueue = DateTime.Now;
                         }
@@ -353,24 +374,30 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                         if (!Subscribed)
                         {
                             Subscribed = true;
-                            Monitor.Enter(WriteLock);
-                            this.Port.Write("|2" + (char)0x02 + (char)0x00 + (char)0x02);
-                            this.Port.Write("|2" + (char)0x01 + (char)0x07);
-                            Thread.Sleep(5);
-                            // subscribe to Ports
-                            Port.Write("|4" + (char)0x05 + "ERX1\r");
-                            Thread.Sleep(5);
-                            Port.Write("|4" + (char)0x05 + "ETX1\r");
-                            Thread.Sleep(5);
-                            Port.Write("|4" + (char)0x06 + "ECR01\r"); ;
-                            Thread.Sleep(5);
+                            try
+                            {
+                                Monitor.Enter(WriteLock);
+                                this.Port.Write("|2" + (char)0x02 + (char)0x00 + (char)0x02);
+                                this.Port.Write("|2" + (char)0x01 + (char)0x07);
+                                Thread.Sleep(5);
+                                // subscribe to Ports
+                                Port.Write("|4" + (char)0x05 + "ERX1\r");
+                                Thread.Sleep(5);
+                                Port.Write("|4" + (char)0x05 + "ETX1\r");
+                                Thread.Sleep(5);
+                                Port.Write("|4" + (char)0x06 + "ECR01\r"); ;
+                                Thread.Sleep(5);
 
-                            // get Initial Values
-                            Port.Write("|4" + (char)0x04 + "?RX\r"); ;
-                            Thread.Sleep(5);
-                            Port.Write("|4" + (char)0x04 + "?TX\r"); ;
-                            Thread.Sleep(5);
-                            Monitor.Exit(WriteLock);
+                                // get Initial Values
+                                Port.Write("|4" + (char)0x04 + "?RX\r"); ;
+                                Thread.Sleep(5);
+                                Port.Write("|4" + (char)0x04 + "?TX\r"); ;
+                                Thread.Sleep(5);
+                            }
+                            finally
+                            {
+                                Monitor.Exit(WriteLock);
+                            }
                         }
                         #endregion
                         #region Parse
@@ -729,6 +756,7 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
             {
                 try
                 {
+                    Monitor.Enter(WriteLock);
                     // The length byte counts "RX", the mode and the trailing '\r'. For example,
                     // "1S" gives 5.
                     string cmd = "|4" + (char)(3 + RXMode.Length) + "RX" + RXMode + "\r";
@@ -736,6 +764,11 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                     Port.Write(cmd);
                 }
                 catch { }
+                finally
+                {
+                    Monitor.PulseAll(WriteLock);
+                    Monitor.Exit(WriteLock);
+                }
             }
         }
         /// <summary>
@@ -754,11 +787,17 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
         }
         public void Write(byte[] data)
         {
-            Monitor.Enter(WriteLock);
-            if (Port != null && Port.IsOpen)
-                Port.Write(data, 0, data.Length);
-            Monitor.Pulse(WriteLock);
-            Monitor.Exit(WriteLock);
+            try
+            {
+                Monitor.Enter(WriteLock);
+                if (Port != null && Port.IsOpen)
+                    Port.Write(data, 0, data.Length);
+            }
+            finally
+            {
+                Monitor.Pulse(WriteLock);
+                Monitor.Exit(WriteLock);
+            }
         }
         /// <summary>
         /// Cycles the profile 0→1→2→3→0. From the reset value -1 the next profile is 0. The local
@@ -774,6 +813,7 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
             {
                 try
                 {
+                    Monitor.Enter(WriteLock);
                     // The profile number is sent as a raw byte value, not as a digit character.
                     string cmd = "|1" + (char)0x02 + "P" + (char)newProfile;
                     Console.WriteLine(cmd);
@@ -782,6 +822,11 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                     Worker.ReportProgress(3);
                 }
                 catch { }
+                finally
+                {
+                    Monitor.PulseAll(WriteLock);
+                    Monitor.Exit(WriteLock);
+                }
             }
         }
     }

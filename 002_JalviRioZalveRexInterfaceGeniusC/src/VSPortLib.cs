@@ -56,10 +56,10 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                             // quotes are trimmed and the backslashes undoubled so the value can
                             // serve as a registry path under Enum.
                             var regKey = match.Groups[1].Value.Trim('\"').Replace(@"\\", @"\");
-                            RegistryKey newKey = RootKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + regKey + @"\Device Parameters", false);
                             // A missing key or PortName throws; the catch drops that device, so
                             // Ports holds only ports actually resolved, possibly none.
-                            Ports.Add(newKey.GetValue("PortName").ToString());
+                            using (RegistryKey newKey = RootKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + regKey + @"\Device Parameters", false))
+                                Ports.Add(newKey.GetValue("PortName").ToString());
                         }
                         catch
                         {

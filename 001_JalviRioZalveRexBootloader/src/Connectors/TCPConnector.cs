@@ -51,15 +51,21 @@ namespace JalviRio.ZalveRex.Bootloader.Connectors
         public void GoToBootloader(int port)
         {
             this.TCPClient = new TcpClient();
-            this.TCPClient.Connect(new IPEndPoint(IPAddress.Parse(Address), port));
+            try
+            {
+                this.TCPClient.Connect(new IPEndPoint(IPAddress.Parse(Address), port));
 
-            var data = Encoding.UTF8.GetBytes("|U");
+                var data = Encoding.UTF8.GetBytes("|U");
 
-            this.TCPClient.Client.Send(data);
-            this.TCPClient.ReceiveTimeout = 2000;
-            this.TCPClient.Client.Receive(new byte[3]);
-            this.TCPClient.Client.Close();
-            this.TCPClient.Close();
+                this.TCPClient.Client.Send(data);
+                this.TCPClient.ReceiveTimeout = 2000;
+                this.TCPClient.Client.Receive(new byte[3]);
+            }
+            finally
+            {
+                this.TCPClient.Client.Close();
+                this.TCPClient.Close();
+            }
         }
         public void Close()
         {
