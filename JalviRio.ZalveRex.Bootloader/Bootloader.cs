@@ -40,7 +40,7 @@ namespace JalviRio.ZalveRex.Bootloader
         {
             if (this.Device == null)
                 this.Device = this.Uart ? (Connectors.IConnector)new Connectors.UARTConnector(this.Address, this.Port) :
-                    (Connectors.IConnector)new Connectors.TCPConnector(this.Address, BOOTLOADER_PORT);
+                    new Connectors.TCPConnector(this.Address, BOOTLOADER_PORT);
         }
 
         void Reset()
@@ -62,7 +62,7 @@ namespace JalviRio.ZalveRex.Bootloader
                 {
                     try
                     {
-                        var sent = this.Device.Send(cmdBytes, cmdBytes.Length);
+                        this.Device.Send(cmdBytes, cmdBytes.Length);
                         this.Device.ReceiveTimeout = 200;
                         dataArr = this.Device.Receive();
                         break;
@@ -210,7 +210,7 @@ namespace JalviRio.ZalveRex.Bootloader
         Queue<byte[]> UploadQueue { get; set; }
         void ProcessUpload(object HEX)
         {
-            string[] hexLines = (string[])HEX; ;
+            string[] hexLines = (string[])HEX;
             UploadLength = hexLines.Length;
             UploadQueue = new Queue<byte[]>();
 

@@ -200,13 +200,13 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                     // portType and data outlive each frame so the parse step below sees the last
                     // complete frame.
                     char portType = (char)0;
-                    int lenght = 0;
+                    int length = 0;
                     while (!Worker.CancellationPending)
                     {
-                        bool datasend = false;
+                        bool frameRead = false;
                         // Spin until one whole frame has been read. Between frames the send step
                         // gets a chance to poll.
-                        while (!datasend && !Worker.CancellationPending)
+                        while (!frameRead && !Worker.CancellationPending)
                         {
                             #region Send Data
 
@@ -253,22 +253,22 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                                         {
                                             case 0x7C://|
                                                 portType = (char)Port.ReadByte();
-                                                lenght = Port.ReadByte();
+                                                length = Port.ReadByte();
                                                 // A length byte equal to '|' means the header is
                                                 // treated as a resync marker. continue goes back to
-                                                // the frame loop without setting datasend, and the
+                                                // the frame loop without setting frameRead, and the
                                                 // finally still releases the lock.
-                                                if (lenght == 0x7C)//|
+                                                if (length == 0x7C)//|
                                                 {
                                                     continue;
                                                 }
                                                 // Allocate exactly the advertised length. A zero
                                                 // length gives an empty payload, and the '1' and '4'
                                                 // parsers below index data[0] on it.
-                                                data = new byte[lenght];
-                                                for (int i = 0; i < lenght; i++)
+                                                data = new byte[length];
+                                                for (int i = 0; i < length; i++)
                                                     data[i] = (byte)Port.ReadByte();
-                                                datasend = true;
+                                                frameRead = true;
                                                 break;
                                             default:
                                                 Console.Write(buff);
@@ -385,13 +385,13 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                                 Thread.Sleep(5);
                                 Port.Write("|4" + (char)0x05 + "ETX1\r");
                                 Thread.Sleep(5);
-                                Port.Write("|4" + (char)0x06 + "ECR01\r"); ;
+                                Port.Write("|4" + (char)0x06 + "ECR01\r");
                                 Thread.Sleep(5);
 
                                 // get Initial Values
-                                Port.Write("|4" + (char)0x04 + "?RX\r"); ;
+                                Port.Write("|4" + (char)0x04 + "?RX\r");
                                 Thread.Sleep(5);
-                                Port.Write("|4" + (char)0x04 + "?TX\r"); ;
+                                Port.Write("|4" + (char)0x04 + "?TX\r");
                                 Thread.Sleep(5);
                             }
                             finally
@@ -503,8 +503,8 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
                                     }
                                     else if (data[0] == 0x46) // F
                                     {
-                                        Radio1Freq = (decimal)Helper.Bytes2Int(data[1], data[2], data[3]);
-                                        Radio2Freq = (decimal)Helper.Bytes2Int(data[4], data[5], data[6]);
+                                        Radio1Freq = Helper.Bytes2Int(data[1], data[2], data[3]);
+                                        Radio2Freq = Helper.Bytes2Int(data[4], data[5], data[6]);
                                         Worker.ReportProgress(4);
 
                                     }

@@ -12,9 +12,9 @@ namespace JalviRio.ZalveRex.InterfaceGenius.Classes
         /// </summary>
         internal static int Bytes2Int(byte b1, byte b2, byte b3)
         {		//sign extension
-            int x = 0; byte b4 = 0xff;
+            int x = 0;
             // sign extension
-            if ((b1 & 0x80) > 0) x |= b4 << 24;
+            if ((b1 & 0x80) > 0) x |= 0xff << 24;
             x |= (b1 << 16);
             x |= (b2 << 8);
             x |= b3;
